@@ -38,12 +38,12 @@ namespace swigStringFix
                     var extern_original_line = line.Replace("extern string ", "extern IntPtr __");
                     yield return extern_original_line;
 
-                    var string_decl_index = line.IndexOf("string ") + 7;
-                    var method_name_index = line.IndexOf('(', string_decl_index);
-                    var method_name = line.Substring(string_decl_index, method_name_index - string_decl_index);
+                    var method_name_index = line.IndexOf("string ") + 7;
+                    var open_paren_index = line.IndexOf('(', method_name_index);
+                    var method_name = line.Substring(method_name_index, open_paren_index - method_name_index);
 
                     var close_paren_index = line.LastIndexOf(')');
-                    var args_string = line.Substring(method_name_index + 1, close_paren_index - (method_name_index + 1));
+                    var args_string = line.Substring(open_paren_index + 1, close_paren_index - (open_paren_index + 1));
                     args_string = args_string.Replace("out", "").Replace("in", "").Replace("ref", "");
 
                     var args = args_string.Split(comma, StringSplitOptions.RemoveEmptyEntries)
