@@ -30,6 +30,7 @@ namespace swigStringFix
                 "  [DllImport(\"example\", EntryPoint=\"CSharp_greet\")]\n" +
                 "  public static extern string greet(HandleRef jarg1, string jarg2);\n" +
                 "  public static extern string version();\n" +
+                "  public static extern string name(in int jarg1);\n" +
                 "  public static extern int add(int jarg1, int jarg2);\n" +
                 "}\n");
             var read = "var _res = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(_ptr); \n" +
@@ -46,6 +47,9 @@ namespace swigStringFix
                 "  public static extern IntPtr __version();\n" +
                 "  public static  string version(){ \n" +
                 "var _ptr = __version(); \n" + read +
+                "  public static extern IntPtr __name(in int jarg1);\n" +
+                "  public static  string name(in int jarg1){ \n" +
+                "var _ptr = __name(jarg1); \n" + read +
                 "  public static extern int add(int jarg1, int jarg2);\n" +
                 "}\n", run(file));
             File.Delete(file);

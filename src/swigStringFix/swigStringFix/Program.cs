@@ -44,7 +44,7 @@ namespace swigStringFix
 
                     var close_paren_index = line.LastIndexOf(')');
                     var args_string = line.Substring(open_paren_index + 1, close_paren_index - (open_paren_index + 1));
-                    args_string.Replace("out", "").Replace("in", "").Replace("ref", "");
+                    args_string = args_string.Replace("out", "").Replace("in", "").Replace("ref", "");
 
                     var args = args_string.Split(comma, StringSplitOptions.RemoveEmptyEntries)
                                           .Select(a => a.Split(space, StringSplitOptions.RemoveEmptyEntries)[1])
